@@ -6,6 +6,25 @@ namespace Shell32
     using System.Runtime.InteropServices;
 
     /// <summary>
+    /// Late-bound declaration of the Shell automation object; FileTagReader only opens folders
+    /// through it.
+    /// </summary>
+    [ComImport]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    [TypeIdentifier]
+    [Guid("D8F015C0-C278-11CE-A49E-444553540000")]
+    public interface Shell
+    {
+       /// <summary>
+       /// Returns null for a folder the Shell cannot open.
+       /// </summary>
+       [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+       [DispId(0x60020002)]
+       [return: MarshalAs(UnmanagedType.Interface)]
+       Folder NameSpace([In, MarshalAs(UnmanagedType.Struct)] object vDir);
+    }
+
+    /// <summary>
     /// Late-bound declaration of the Shell Folder automation interface. The DispId values pick the
     /// members called through IDispatch, so they must match the Shell's own numbers.
     /// </summary>
