@@ -49,8 +49,7 @@ namespace Shell32
             object rating = ((FolderItem2)vItem).ExtendedProperty("System.Rating");
             if (iColumn != (int)SolreVia.Shell.FileTagReader.FileTagCodes.Rating || rating == null)
                 return string.Empty;
-            int stars = Math.Max(0, Math.Min(5, (int)rating));
-            return new string('\u2605', stars) + new string('\u2606', 5 - stars);
+            return new string('\u2605', (int)rating) + new string('\u2606', 5 - (int)rating);
         }
     }
 
