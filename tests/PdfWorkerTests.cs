@@ -55,11 +55,16 @@ namespace SolreVia.Tests
         }
 
         [Fact]
-        public void Missing_file_gives_one_err_line_and_the_worker_goes_on()
+        public void Missing_or_locked_file_gives_one_err_line_and_the_worker_goes_on()
         {
+            string locked = MakePdf();
+            using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
             using (var client = new WorkerClient("PdfWorker"))
             {
                 Assert.StartsWith("ERR:", client.Ask("{\"Path\":\"/no/such/file.pdf\"}"));
+                Assert.EndsWith("b.pdf", client.Ask("{\"Path\":\"/no/a\\r\\nb.pdf\"}"));
+                // Opening a file that another stream holds unshared throws an IOException.
+                Assert.StartsWith("ERR:", client.Ask(new JObject { ["Path"] = locked }.ToString(Newtonsoft.Json.Formatting.None)));
                 Ok(client.Ask(new JObject { ["Path"] = MakePdf() }.ToString(Newtonsoft.Json.Formatting.None)));
             }
         }

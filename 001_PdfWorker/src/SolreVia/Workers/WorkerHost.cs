@@ -47,21 +47,28 @@ namespace SolreVia.Workers
                         if (line == null || line == "exit")
                             break;
 
+                        string reply;
                         try
                         {
-                            // The handler runs inside the try, so its exceptions become ERR
-                            // replies.
-                            writer.WriteLine("OK:" + JsonConvert.SerializeObject(handler(line)));
+                            // The handler runs inside the try, so its exceptions, IOExceptions
+                            // such as a file that cannot be opened included, become ERR replies.
+                            reply = "OK:" + JsonConvert.SerializeObject(handler(line));
+                        }
+                        catch (Exception ex)
+                        {
+                            // Line breaks are replaced because the client reads replies line by
+                            // line, and it ends a line at a carriage return too.
+                            reply = "ERR:" + ex.Message.Replace('\r', ' ').Replace('\n', ' ');
+                        }
+
+                        try
+                        {
+                            writer.WriteLine(reply);
                         }
                         catch (IOException)
                         {
                             // host went away while we were writing
                             break;
-                        }
-                        catch (Exception ex)
-                        {
-                            // Newlines are replaced because the client reads replies line by line.
-                            writer.WriteLine("ERR:" + ex.Message.Replace('\n', ' '));
                         }
                     }
                 }
