@@ -41,15 +41,15 @@ namespace Shell32
         }
 
         /// <summary>
-        /// Only the Rating column has a value: the star text, one filled star per rating point
-        /// and unfilled ones up to five.
+        /// Only the Rating column has a value: the star text, one filled star per star of
+        /// xmp:Rating and unfilled ones up to five.
         /// </summary>
         public string GetDetailsOf(object vItem, int iColumn)
         {
-            object rating = ((FolderItem2)vItem).ExtendedProperty("System.Rating");
-            if (iColumn != (int)SolreVia.Shell.FileTagReader.FileTagCodes.Rating || rating == null)
+            int? stars = ((FolderItemStandIn)vItem).Stars;
+            if (iColumn != (int)SolreVia.Shell.FileTagReader.FileTagCodes.Rating || stars == null)
                 return string.Empty;
-            return new string('\u2605', (int)rating) + new string('\u2606', 5 - (int)rating);
+            return new string('\u2605', (int)stars) + new string('\u2606', 5 - (int)stars);
         }
     }
 
@@ -79,7 +79,14 @@ namespace Shell32
         }
 
         /// <summary>
-        /// System.Keywords: dc:subject as string[]; System.Rating: xmp:Rating as int;
+        /// xmp:Rating, the star count from 0 to 5, or null when absent.
+        /// </summary>
+        internal int? Stars => _xmp != null && _xmp.DoesPropertyExist(XmpConstants.NsXmp, "Rating")
+            ? _xmp.GetPropertyInteger(XmpConstants.NsXmp, "Rating") : (int?)null;
+
+        /// <summary>
+        /// System.Keywords: dc:subject as string[]; System.Rating: xmp:Rating as the uint that
+        /// the Shell sets for that many stars (0, 1, 25, 50, 75, 99);
         /// System.Comment: the default-language exif:UserComment. Null when absent.
         /// </summary>
         public object ExtendedProperty(string bstrPropName)
@@ -93,8 +100,7 @@ namespace Shell32
                         .Select(i => _xmp.GetArrayItem(XmpConstants.NsDC, "subject", i).Value).ToArray();
                     return keywords.Length > 0 ? keywords : null;
                 case "System.Rating":
-                    return _xmp.DoesPropertyExist(XmpConstants.NsXmp, "Rating")
-                        ? (object)_xmp.GetPropertyInteger(XmpConstants.NsXmp, "Rating") : null;
+                    return Stars == null ? null : (object)new uint[] { 0, 1, 25, 50, 75, 99 }[(int)Stars];
                 case "System.Comment":
                     return _xmp.GetLocalizedText(XmpConstants.NsExif, "UserComment", null, "x-default")?.Value;
                 default:

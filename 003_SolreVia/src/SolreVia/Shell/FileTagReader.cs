@@ -335,7 +335,9 @@ namespace SolreVia.Shell
                             int? rating = (int?)(dynamic)ratingObject;
                             if (rating != null)
                             {
-                                _ratingNum = (int)rating;
+                                // System.Rating runs from 1 to 99; the Shell shows 1-12 as one
+                                // star, 13-37 as two, 38-62 as three, 63-87 as four, 88-99 as five.
+                                _ratingNum = rating == 0 ? 0 : ((int)rating + 12) / 25 + 1;
                                 // The star text comes from the Shell's Rating column instead of
                                 // from the number, and it is also added as a tag.
                                 _ratingString = _folder.GetDetailsOf(
