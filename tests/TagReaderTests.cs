@@ -92,12 +92,27 @@ namespace SolreVia.Tests
             service.StopService();
         }
 
-        [Fact]
-        public void Cancelled_token_gives_false()
+        /// <summary>
+        /// Notes whether the thread of the last logged line is a background thread.
+        /// </summary>
+        private sealed class ThreadLogger : ILogger
         {
-            var service = new FileTagReaderService();
+            public bool LastOnBackground;
+
+            public void WriteLine(string message) => LastOnBackground = Thread.CurrentThread.IsBackground;
+
+            public void WriteLine(Exception ex) => LastOnBackground = Thread.CurrentThread.IsBackground;
+        }
+
+        [Fact]
+        public void Cancelled_token_gives_false_and_the_worker_does_not_keep_the_process_alive()
+        {
+            var logger = new ThreadLogger();
+            var service = new FileTagReaderService { Logger = logger };
             Assert.False(service.ReadTags(XmpJpeg.Make("a.jpg", 1, "c", "k"), new CancellationToken(true)));
             service.StopService();
+            // The worker logged the cancellation last.
+            Assert.True(logger.LastOnBackground);
         }
     }
 }

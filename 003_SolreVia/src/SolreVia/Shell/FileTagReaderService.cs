@@ -158,6 +158,8 @@ namespace SolreVia.Shell
                 var thread =
                     new Thread(ReadTagsInternal);
                 thread.SetApartmentState(ApartmentState.STA);
+                // A background thread, so a host that never calls StopService can still exit.
+                thread.IsBackground = true;
                 // Passes the service itself, because ReadTagsInternal is static.
                 thread.Start(this);
                 _workerThread = thread;
