@@ -293,11 +293,15 @@ namespace SolreVia.Shell
                     {
                         try
                         {
-                            // Always signalled, even after an exception or cancellation, so
-                            // ReadTags never waits for the full safety timeout on a normal
-                            // failure.
-                            service._dataConsumedEvent.Set();
+                            // Reset before the signal, so it cannot overwrite the token of the
+                            // caller's next request.
                             service._cancellationToken = default;
+                            // Signalled after every request, even after an exception or
+                            // cancellation, so ReadTags never waits for the full safety timeout on
+                            // a normal failure. A stop is answered once, after the loop, so no
+                            // stale signal is left for the next ReadTags.
+                            if (!service._shouldStop)
+                                service._dataConsumedEvent.Set();
                         }
                         catch (Exception) { }
                     }
