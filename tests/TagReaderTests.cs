@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -55,7 +56,7 @@ namespace SolreVia.Tests
         }
 
         [Fact]
-        public void Missing_file_missing_folder_and_time_limit_give_no_data()
+        public void Missing_file_and_missing_folder_give_no_data_and_a_late_read_times_out()
         {
             using (var reader = new FileTagReader())
             {
@@ -64,10 +65,23 @@ namespace SolreVia.Tests
                 reader.ReadFileTags(Path.Combine(Path.GetDirectoryName(_path), "none", "oslo.jpg"));
                 Assert.False(reader.HasData);
 
+                // The aborted read may still be writing the results, so the caller's own log line
+                // shows the limit.
+                var logger = new QueueLogger();
+                reader.Logger = logger;
                 reader.MaxWaitTime = 0;
                 reader.ReadFileTags(_path);
-                Assert.False(reader.HasData);
+                Assert.Contains("Reading tags for .jpg timed out.", logger.Lines);
             }
+        }
+
+        private sealed class QueueLogger : ILogger
+        {
+            public readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
+
+            public void WriteLine(string message) => Lines.Enqueue(message);
+
+            public void WriteLine(Exception ex) => Lines.Enqueue(ex.Message);
         }
     }
 
