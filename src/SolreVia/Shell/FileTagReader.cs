@@ -328,11 +328,10 @@ namespace SolreVia.Shell
 
                         if (GrabRating)
                         {
-                            object ratingObject =
-                                fileItem.ExtendedProperty("System.Rating");
                             // A variant with no rating converts to null and is skipped, so
                             // RatingNum stays 0.
-                            int? rating = (int?)(dynamic)ratingObject;
+                            int? rating = (int?)(dynamic)
+                                fileItem.ExtendedProperty("System.Rating");
                             if (rating != null)
                             {
                                 // System.Rating runs from 1 to 99; the Shell shows 1-12 as one
@@ -349,11 +348,10 @@ namespace SolreVia.Shell
 
                         if (GrabComments)
                         {
-                            object commentObject =
-                                fileItem.ExtendedProperty("System.Comment");
                             // An empty comment string still sets HasData; only a missing value
                             // does not.
-                            string comment = (string)(dynamic)commentObject;
+                            string comment = (string)(dynamic)
+                                fileItem.ExtendedProperty("System.Comment");
                             if (comment != null)
                             {
                                 _comments = comment;
